@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
             Content = tab,
             IconSource = new SymbolIconSource
             {
-                Symbol = _incognito ? Symbol.ViewHide : Symbol.Globe
+                Symbol = _incognito ? Symbol.BlockContact : Symbol.Globe
             }
         };
 

@@ -138,7 +138,7 @@ namespace Wamdah
             return targets;
         }
 
-        public static MainWindow NewWindow(bool incognito, string? startUrl = null)
+        public static MainWindow NewWindow(bool incognito = false, string? startUrl = null)
         {
             var w = new MainWindow(incognito);
             Windows.Add(w);

@@ -629,9 +629,14 @@ public sealed partial class BrowserTab : UserControl
 
             const int HttpForbidden = 403;
 
-            // A 403 with an empty body answers the request locally, so the blocked host is never
-            // contacted.
-            e.Response = _env.CreateWebResourceResponse(null, HttpForbidden, "Blocked", "");
+            // A 403 answers the request locally, so the blocked host is never contacted. A request
+            // that renders as a page (a document or frame) gets the blocked page as its body;
+            // any other request gets an empty body.
+            var page = e.ResourceContext == CoreWebView2WebResourceContext.Document
+                ? new MemoryStream(System.Text.Encoding.UTF8.GetBytes(PageScripts.BlockedPageHtml)).AsRandomAccessStream()
+                : null;
+            e.Response = _env.CreateWebResourceResponse(page, HttpForbidden, "Blocked",
+                page is null ? "" : "Content-Type: text/html; charset=utf-8");
         }
         catch (Exception ex)
         {

@@ -73,7 +73,7 @@ namespace Wamdah.Controls
         {
             // An empty or blank path string gives no geometry for that layer.
             if (string.IsNullOrWhiteSpace(data)) return null;
-            var path = (Path)Microsoft.UI.Xaml.Markup.XamlReader.Load(
+            var path = (Microsoft.UI.Xaml.Shapes.Path)Microsoft.UI.Xaml.Markup.XamlReader.Load(
                 "<Path xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" Data=\"" + data + "\"/>");
             var g = path.Data;
             // Clearing the host's Data releases the parsed Geometry so it can be assigned to

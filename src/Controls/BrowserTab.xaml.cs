@@ -1137,9 +1137,9 @@ public sealed partial class BrowserTab : UserControl
 
     private void Address_GotFocus(object sender, RoutedEventArgs e)
     {
-        // Selects the inner text box of the AutoSuggestBox so that typing replaces the current
-        // URL.
-        if (AddressBox.FindName("TextBox") is TextBox tb)
+        // Selects the inner text box of the AutoSuggestBox, which raises the event, so that
+        // typing replaces the current URL.
+        if (e.OriginalSource is TextBox tb)
             tb.SelectAll();
     }
 
@@ -1166,10 +1166,10 @@ public sealed partial class BrowserTab : UserControl
     private void Address_QuerySubmitted(AutoSuggestBox sender, AutoSuggestBoxQuerySubmittedEventArgs args)
     {
         var chosen = args.ChosenSuggestion as string;
-        // Choosing the search entry navigates with the raw typed text, which NormalizeUrl may
-        // still treat as an address.
+        // Choosing the search entry navigates with the raw typed text after its prefix, which
+        // NormalizeUrl may still treat as an address.
         var query = chosen is not null && chosen.StartsWith(Loc.T("common.search") + ":")
-            ? sender.Text
+            ? chosen[(Loc.T("common.search") + ": ").Length..]
             : chosen ?? args.QueryText;
 
         Navigate(query);
@@ -1198,8 +1198,8 @@ public sealed partial class BrowserTab : UserControl
 
     public void FocusAddressBar()
     {
+        // Address_GotFocus selects the text.
         AddressBox.Focus(FocusState.Programmatic);
-        if (AddressBox.FindName("TextBox") is TextBox tb) tb.SelectAll();
     }
 
     public void ReloadPage() { if (_ready) _core!.Reload(); }

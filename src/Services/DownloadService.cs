@@ -95,9 +95,11 @@ public sealed class DownloadService
         op.StateChanged += (_, _) => dispatcher.TryEnqueue(() =>
         {
             record.ReceivedBytes = op.BytesReceived;
+            // Pause reports Interrupted while CanResume is true; such a download stays live.
             record.State = op.State switch
             {
                 CoreWebView2DownloadState.Completed => DownloadState.Completed,
+                CoreWebView2DownloadState.Interrupted when op.CanResume => DownloadState.InProgress,
                 CoreWebView2DownloadState.Interrupted when op.InterruptReason == CoreWebView2DownloadInterruptReason.UserCanceled
                     => DownloadState.Cancelled,
                 CoreWebView2DownloadState.Interrupted => DownloadState.Interrupted,

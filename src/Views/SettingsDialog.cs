@@ -622,6 +622,6 @@ public sealed class SettingsDialog : ContentDialog
     {
         ("en", "English"), ("ar", "العربية"), ("fr", "Français"), ("es", "Español"),
         ("de", "Deutsch"), ("tr", "Türkçe"), ("ur", "اردو"), ("fa", "فارسی"),
-        ("hi", "हिन्दी"), ("zh", "中文"), ("ru", "Русский"),
+        ("hi", "हिन्दी"), ("zh-CN", "中文"), ("ru", "Русский"),
     };
 }

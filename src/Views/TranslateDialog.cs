@@ -111,6 +111,7 @@ public sealed class TranslateDialog : ContentDialog
         Busy(true);
         try {
             _output.Text = await App.Translator.TranslateAsync(text, TargetCode, SourceCode);
+            _status.Text = "";
             RememberTarget();
         } catch (Exception ex) { Log.Error("Translate text", ex); _status.Text = Loc.T("translate.failed"); }
         finally { Busy(false); }

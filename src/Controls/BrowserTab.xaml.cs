@@ -1168,8 +1168,9 @@ public sealed partial class BrowserTab : UserControl
         var chosen = args.ChosenSuggestion as string;
         // Choosing the search entry navigates with the raw typed text after its prefix, which
         // NormalizeUrl may still treat as an address.
-        var query = chosen is not null && chosen.StartsWith(Loc.T("common.search") + ":")
-            ? chosen[(Loc.T("common.search") + ": ").Length..]
+        var prefix = Loc.T("common.search") + ": ";
+        var query = chosen is not null && chosen.StartsWith(prefix)
+            ? chosen[prefix.Length..]
             : chosen ?? args.QueryText;
 
         Navigate(query);

@@ -299,6 +299,15 @@ public sealed partial class MainWindow : Window
         RootGrid.KeyboardAccelerators.Add(accelerator);
     }
 
+    // An async shortcut returns at its first await, so its failures are caught and logged here,
+    // where the rest of it is awaited, rather than by the try/catch above.
+    private void AddAccelerator(VirtualKey key, VirtualKeyModifiers modifiers, Func<Task> action) =>
+        AddAccelerator(key, modifiers, (Action)(async () =>
+        {
+            try { await action(); }
+            catch (Exception ex) { Log.Error("Accelerator", ex); }
+        }));
+
     // ---------- lifetime ----------
 
     private void OnClosed(object sender, WindowEventArgs args)

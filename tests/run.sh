@@ -4,6 +4,8 @@
 # through SSL_CERT_FILE, points HTTPS_PROXY at, and stops when the tests end.
 set -euo pipefail
 cd "$(dirname "$0")/.."
+# The page-script tests run the script in headless Chromium, from Debian's packages.
+command -v chromium >/dev/null || { apt-get update -qq && apt-get install -y -qq --no-install-recommends chromium; }
 dotnet build tests/Wamdah.Tests.csproj
 dotnet build stubs/TranslateStandIn/TranslateStandIn.csproj
 

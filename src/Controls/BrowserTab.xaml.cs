@@ -146,7 +146,8 @@ public sealed partial class BrowserTab : UserControl
           const tag = p.tagName;
           if (tag === 'SCRIPT' || tag === 'STYLE' || tag === 'NOSCRIPT' || tag === 'TEXTAREA') return NodeFilter.FILTER_REJECT;
           const st = window.getComputedStyle(p);
-          if (st && (st.display === 'none' || st.visibility === 'hidden')) return NodeFilter.FILTER_REJECT;
+          // An element inside a display:none ancestor keeps its own display but has no boxes.
+          if (st && (st.display === 'none' || st.visibility === 'hidden') || !p.getClientRects().length) return NodeFilter.FILTER_REJECT;
           return NodeFilter.FILTER_ACCEPT;
         }
       });
@@ -169,9 +170,12 @@ public sealed partial class BrowserTab : UserControl
       if (!window.CSS || !CSS.highlights || !window.Highlight) { post({ t: 'find', index: 0, total: -1 }); return; }
       this.ensureStyle();
 
-      const needle = matchCase ? query : query.toLowerCase();
+      // Characters whose lowercase form is longer (such as the dotted capital I) stay as they
+      // are, so offsets in the folded text are offsets in the node.
+      const fold = (t) => matchCase ? t : t.replace(/./gsu, c => { const l = c.toLowerCase(); return l.length === c.length ? l : c; });
+      const needle = fold(query);
       for (const node of this.textNodes()) {
-        const hay = matchCase ? node.nodeValue : node.nodeValue.toLowerCase();
+        const hay = fold(node.nodeValue);
         let from = 0, at;
         while ((at = hay.indexOf(needle, from)) !== -1) {
           const r = document.createRange();
@@ -311,10 +315,17 @@ public sealed partial class BrowserTab : UserControl
   function restoreOriginal() {
     for (let i = 0; i < tr.nodes.length; i++) tr.nodes[i].nodeValue = tr.originals[i];
     tr.applied = false;
+    // The page's own direction comes back with its text; null means it had no dir attribute.
+    if (tr.dir === undefined) return;
+    if (tr.dir === null) document.documentElement.removeAttribute('dir');
+    else document.documentElement.setAttribute('dir', tr.dir);
+    tr.dir = undefined;
   }
 
   function setPageDirection(rtl) {
     const root = document.documentElement;
+    // The first call keeps the page's own direction for restoreOriginal.
+    if (root && tr.dir === undefined) tr.dir = root.getAttribute('dir');
     if (root) root.setAttribute('dir', rtl ? 'rtl' : 'ltr');
   }
 
@@ -868,11 +879,15 @@ public sealed partial class BrowserTab : UserControl
         await _core!.ExecuteScriptAsync($"window.__wamdah && window.__wamdah.find({needle},{matchCase})");
     }
 
-    private async void FindNext_Click(object sender, RoutedEventArgs e) =>
-        await _core!.ExecuteScriptAsync("window.__wamdah && window.__wamdah.findNext()");
+    private async void FindNext_Click(object sender, RoutedEventArgs e)
+    {
+        if (_ready) await _core!.ExecuteScriptAsync("window.__wamdah && window.__wamdah.findNext()");
+    }
 
-    private async void FindPrev_Click(object sender, RoutedEventArgs e) =>
-        await _core!.ExecuteScriptAsync("window.__wamdah && window.__wamdah.findPrev()");
+    private async void FindPrev_Click(object sender, RoutedEventArgs e)
+    {
+        if (_ready) await _core!.ExecuteScriptAsync("window.__wamdah && window.__wamdah.findPrev()");
+    }
 
     private async void FindClose_Click(object sender, RoutedEventArgs e)
     {
@@ -898,7 +913,7 @@ public sealed partial class BrowserTab : UserControl
     private void ZoomOut_Click(object sender, RoutedEventArgs e) => ZoomOut();
     private void ZoomReset_Click(object sender, RoutedEventArgs e) => ZoomReset();
 
-    private async void SetZoom(double factor)
+    private async void SetZoom(double factor, bool remember = true)
     {
         // Rounding removes floating-point drift from repeated steps. For example, ten clicks of
         // -0.1 from 1.0 give 0.0 before clamping, and the result then stays between 25% and 500%.
@@ -914,7 +929,8 @@ public sealed partial class BrowserTab : UserControl
         // would instead receive two arguments.
         await _core!.ExecuteScriptAsync("window.__wamdah && window.__wamdah.setZoom(" + _zoom.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")");
 
-        if (!string.IsNullOrEmpty(_pageHost))
+        // A level applied on navigation is not stored, so the host keeps following the default.
+        if (remember && !string.IsNullOrEmpty(_pageHost))
         {
             // 1.0 means "use the global default again" and is not stored.
             if (Math.Abs(_zoom - 1.0) < 0.001)
@@ -929,7 +945,7 @@ public sealed partial class BrowserTab : UserControl
     {
         // Hosts without a stored level use the global default.
         double factor = App.Settings.ZoomLevels.TryGetValue(_pageHost, out var z) ? z : App.Settings.DefaultZoom;
-        SetZoom(factor);
+        SetZoom(factor, remember: false);
     }
 
     // ------------------------------------------------------------- print
@@ -1123,6 +1139,7 @@ public sealed partial class BrowserTab : UserControl
 
     public void Shutdown()
     {
+        Loc.LanguageChanged -= _languageHandler;
         try { Web.Close(); } catch { }
     }
 

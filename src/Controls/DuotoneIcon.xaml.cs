@@ -20,6 +20,7 @@ namespace Wamdah.Controls
             InitializeComponent();
             UpdateIcon();
             UpdateTint();
+            RegisterPropertyChangedCallback(ForegroundProperty, (_, _) => UpdateTint());
         }
 
         public string Icon
@@ -61,9 +62,11 @@ namespace Wamdah.Controls
         void UpdateTint()
         {
             if (LayerBg is null || LayerFg is null) return;
-            // Without a Tint, both layers take the theme's primary text brush, so the icon follows
-            // light and dark themes. A later Tint change reapplies through the property callback.
-            var brush = Tint ?? Application.Current.Resources["TextFillColorPrimaryBrush"] as Brush;
+            // Without a Tint, both layers take Foreground, which the markup sets to the theme's
+            // primary text brush. That resource is re-resolved for this element's own theme, and its
+            // change callback reapplies it, so the icon follows light and dark themes. A later Tint
+            // change reapplies through the property callback.
+            var brush = Tint ?? Foreground;
             LayerBg.Fill = brush;
             LayerFg.Fill = brush;
         }

@@ -43,9 +43,11 @@ public static class AppPaths
         Directory.CreateDirectory(Profile);
         Directory.CreateDirectory(IncognitoRoot);
         // Last run's private windows died with the process — clear their user-data folders
-        // (one per window). Best-effort; something might still hold a lock from a hung instance.
-        try { foreach (var dir in Directory.GetDirectories(IncognitoRoot)) Directory.Delete(dir, recursive: true); }
-        catch { /* a folder may still be locked */ }
+        // (one per window). Best-effort, folder by folder; something might still hold a lock from a
+        // hung instance, and the folders after it are still cleared.
+        foreach (var dir in Directory.GetDirectories(IncognitoRoot))
+            try { Directory.Delete(dir, recursive: true); }
+            catch { /* a folder may still be locked */ }
     }
 }
 

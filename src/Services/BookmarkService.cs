@@ -24,12 +24,12 @@ public sealed class BookmarkService
         // is stored as the URL, so the row and the returned object carry the same text.
         var list = string.IsNullOrWhiteSpace(listName) ? DefaultList : listName.Trim();
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        _db.Exec("INSERT INTO bookmarks (url,title,list_name,added_at) VALUES ($u,$t,$l,$a)",
+        var id = _db.ExecScalarLong("INSERT INTO bookmarks (url,title,list_name,added_at) VALUES ($u,$t,$l,$a) RETURNING id",
             p => { p.AddWithValue("$u", url); p.AddWithValue("$t", title ?? url); p.AddWithValue("$l", list); p.AddWithValue("$a", now); });
         Changed?.Invoke(this, EventArgs.Empty);
-        // The new Id is read back with last_insert_rowid() on the shared connection, because the
-        // insert itself returns nothing.
-        return new Bookmark { Id = _db.ExecScalarLong("SELECT last_insert_rowid()"), Url = url, Title = title ?? url, ListName = list,
+        // The new Id comes back from the insert itself, so no other row written in between can
+        // take its place.
+        return new Bookmark { Id = id, Url = url, Title = title ?? url, ListName = list,
             AddedAt = DateTimeOffset.FromUnixTimeSeconds(now) };
     }
 

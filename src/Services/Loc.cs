@@ -103,6 +103,7 @@ public static class Loc
         ["passwords.show"] = "Show",
         ["passwords.hide"] = "Hide",
         ["passwords.locked"] = "Vault is locked",
+        ["passwords.lock"] = "Lock vault",
         ["passwords.skip"] = "Not now",
 
         ["find.placeholder"] = "Find in page",
@@ -268,6 +269,7 @@ public static class Loc
         ["passwords.show"] = "إظهار",
         ["passwords.hide"] = "إخفاء",
         ["passwords.locked"] = "الخزنة مقفلة",
+        ["passwords.lock"] = "اقفل الخزنة",
         ["passwords.skip"] = "ليس الآن",
 
         ["find.placeholder"] = "بحث في الصفحة",

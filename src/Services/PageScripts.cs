@@ -44,7 +44,8 @@ public static class PageScripts
               const tag = p.tagName;
               if (tag === 'SCRIPT' || tag === 'STYLE' || tag === 'NOSCRIPT' || tag === 'TEXTAREA') return NodeFilter.FILTER_REJECT;
               const st = window.getComputedStyle(p);
-              if (st && (st.display === 'none' || st.visibility === 'hidden')) return NodeFilter.FILTER_REJECT;
+              // An element inside a display:none ancestor keeps its own display but has no boxes.
+              if (st && (st.display === 'none' || st.visibility === 'hidden') || !p.getClientRects().length) return NodeFilter.FILTER_REJECT;
               return NodeFilter.FILTER_ACCEPT;
             }
           });
@@ -67,9 +68,12 @@ public static class PageScripts
           if (!window.CSS || !CSS.highlights || !window.Highlight) { post({ t: 'find', index: 0, total: -1 }); return; }
           this.ensureStyle();
 
-          const needle = matchCase ? query : query.toLowerCase();
+          // Characters whose lowercase form is longer (such as the dotted capital I) stay as they
+          // are, so offsets in the folded text are offsets in the node.
+          const fold = (t) => matchCase ? t : t.replace(/./gsu, c => { const l = c.toLowerCase(); return l.length === c.length ? l : c; });
+          const needle = fold(query);
           for (const node of this.textNodes()) {
-            const hay = matchCase ? node.nodeValue : node.nodeValue.toLowerCase();
+            const hay = fold(node.nodeValue);
             let from = 0, at;
             while ((at = hay.indexOf(needle, from)) !== -1) {
               const r = document.createRange();
@@ -209,10 +213,17 @@ public static class PageScripts
       function restoreOriginal() {
         for (let i = 0; i < tr.nodes.length; i++) tr.nodes[i].nodeValue = tr.originals[i];
         tr.applied = false;
+        // The page's own direction comes back with its text; null means it had no dir attribute.
+        if (tr.dir === undefined) return;
+        if (tr.dir === null) document.documentElement.removeAttribute('dir');
+        else document.documentElement.setAttribute('dir', tr.dir);
+        tr.dir = undefined;
       }
 
       function setPageDirection(rtl) {
         const root = document.documentElement;
+        // The first call keeps the page's own direction for restoreOriginal.
+        if (root && tr.dir === undefined) tr.dir = root.getAttribute('dir');
         if (root) root.setAttribute('dir', rtl ? 'rtl' : 'ltr');
       }
 

@@ -63,7 +63,7 @@ public sealed class PasswordsDialog : ContentDialog
             Reload();
         };
 
-        var lockNow = new Button { Content = Loc.T("passwords.locked") };
+        var lockNow = new Button { Content = Loc.T("passwords.lock") };
         // Locking reloads the view, which empties the list and shows the locked notice.
         lockNow.Click += (_, _) => { App.Vault.Lock(); Reload(); };
 

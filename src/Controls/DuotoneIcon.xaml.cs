@@ -63,9 +63,9 @@ namespace Wamdah.Controls
         {
             if (LayerBg is null || LayerFg is null) return;
             // Without a Tint, both layers take Foreground, which the markup sets to the theme's
-            // primary text brush. That resource is re-resolved for this element's own theme, and its
-            // change callback reapplies it, so the icon follows light and dark themes. A later Tint
-            // change reapplies through the property callback.
+            // primary text brush. That resource is re-resolved for this element's own theme, and the
+            // Foreground callback registered in the constructor reapplies it, so the icon follows
+            // light and dark themes. A later Tint change reapplies through the property callback.
             var brush = Tint ?? Foreground;
             LayerBg.Fill = brush;
             LayerFg.Fill = brush;

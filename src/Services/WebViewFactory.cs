@@ -10,7 +10,7 @@ namespace Wamdah.Services;
 public static class WebViewFactory
 {
     private static CoreWebView2Environment? _normal;
-    private static readonly SemaphoreSlimShim Gate = new();
+    private static readonly SemaphoreSlim Gate = new(1, 1);
 
     // Renderer/GPU flags (restart the app to take effect).
     static string BrowserArgs(bool memorySaver)
@@ -111,13 +111,5 @@ public static class WebViewFactory
             }
             Log.Error($"Could not wipe incognito folder: {folder}");
         });
-    }
-
-    // Tiny async lock (WinUI-friendly).
-    private sealed class SemaphoreSlimShim
-    {
-        private readonly SemaphoreSlim _s = new(1, 1);
-        public Task WaitAsync() => _s.WaitAsync();
-        public void Release() => _s.Release();
     }
 }

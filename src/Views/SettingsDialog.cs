@@ -487,14 +487,14 @@ public sealed class SettingsDialog : ContentDialog
 
     private async Task ResetAsync()
     {
-        var window = XamlRoot;
+        var root = XamlRoot;
         // The settings dialog is hidden first because only one ContentDialog can be open on a
         // XamlRoot at a time; the root is captured beforehand so the follow-up dialogs can still
         // be placed on it.
         Hide();
         var confirm = new ContentDialog
         {
-            XamlRoot = window,
+            XamlRoot = root,
             FlowDirection = Loc.Flow,
             Title = Loc.T("settings.reset"),
             Content = Loc.T("settings.resetIntro"),
@@ -512,14 +512,14 @@ public sealed class SettingsDialog : ContentDialog
         // Language is reapplied unconditionally because the defaults may differ from the current
         // language.
         Loc.SetLanguage(App.Settings.Language);
-        foreach (var windowRecord in App.Windows)
+        foreach (var window in App.Windows)
         {
-            windowRecord.RefreshChrome();
+            window.RefreshChrome();
         }
 
         var done = new ContentDialog
         {
-            XamlRoot = window,
+            XamlRoot = root,
             FlowDirection = Loc.Flow,
             Title = Loc.T("settings.reset"),
             Content = Loc.T("settings.resetDone"),
@@ -531,11 +531,11 @@ public sealed class SettingsDialog : ContentDialog
     private async Task ClearBrowsingDataAsync()
     {
         // Same order as reset: capture the root, hide, then show the confirmation on it.
-        var window = XamlRoot;
+        var root = XamlRoot;
         Hide();
         var dialog = new ContentDialog
         {
-            XamlRoot = window,
+            XamlRoot = root,
             FlowDirection = Loc.Flow,
             Title = Loc.T("settings.clearData"),
             Content = Loc.T("history.confirmClear"),
@@ -571,12 +571,12 @@ public sealed class SettingsDialog : ContentDialog
     {
         // Hidden for the same single-dialog reason as the other actions, so unsaved edits in this
         // dialog are lost along with it.
-        var window = XamlRoot;
+        var root = XamlRoot;
         Hide();
 
         // An uninitialized vault goes through the unlock flow first; if that is abandoned nothing
         // is changed.
-        if (!App.Vault.IsInitialized && !await MasterPasswordDialog.EnsureUnlockedAsync(window))
+        if (!App.Vault.IsInitialized && !await MasterPasswordDialog.EnsureUnlockedAsync(root))
         {
             return;
         }
@@ -589,7 +589,7 @@ public sealed class SettingsDialog : ContentDialog
 
         var dialog = new ContentDialog
         {
-            XamlRoot = window,
+            XamlRoot = root,
             FlowDirection = Loc.Flow,
             Title = Loc.T("passwords.master"),
             Content = panel,

@@ -1023,7 +1023,7 @@ public sealed partial class BrowserTab : UserControl
 
             var item = _env!.CreateContextMenuItem(Loc.T("translate.selection"), null,
                 CoreWebView2ContextMenuItemKind.Command);
-            item.CustomItemSelected += async (_, _) =>
+            item.CustomItemSelected += (_, _) =>
             {
                 // The dialog is created and shown through this control's dispatcher queue rather
                 // than inside the menu item callback.
@@ -1032,7 +1032,6 @@ public sealed partial class BrowserTab : UserControl
                     var dlg = new TranslateDialog(this, selected) { XamlRoot = XamlRoot };
                     await dlg.ShowAsync();
                 });
-                await Task.CompletedTask;
             };
 
             // Inserted at index 0, so the entry appears above the engine's default items.

@@ -46,10 +46,10 @@ namespace Wamdah.Controls
             // Callbacks can run before InitializeComponent has bound the named paths, so they do
             // nothing until then.
             if (LayerBg is null || LayerFg is null) return;
-            if (!string.IsNullOrEmpty(Icon) && PhosphorData.Icons.TryGetValue(Icon, out var dt))
+            if (!string.IsNullOrEmpty(Icon) && PhosphorData.Icons.TryGetValue(Icon, out var layers))
             {
-                LayerBg.Data = Geo(dt.Backdrop);
-                LayerFg.Data = Geo(dt.Foreground);
+                LayerBg.Data = Geo(layers.Backdrop);
+                LayerFg.Data = Geo(layers.Foreground);
             }
             else
             {

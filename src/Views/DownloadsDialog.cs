@@ -69,7 +69,7 @@ public sealed class DownloadsDialog : ContentDialog
 
         var toolbar = new StackPanel
         {
-            Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             Spacing = 8,
         };
         foreach (var button in new[] { open, showFolder, pause, resume, cancel, clear })

@@ -10,9 +10,6 @@ using Microsoft.UI.Xaml.Input;
 using Wamdah.Models;
 using Wamdah.Services;
 
-using ContentDialog = Microsoft.UI.Xaml.Controls.ContentDialog;
-using ContentDialogResult = Microsoft.UI.Xaml.Controls.ContentDialogResult;
-
 namespace Wamdah.Views;
 
 /// <summary>
@@ -82,7 +79,7 @@ public sealed class HistoryDialog : ContentDialog
 
         var toolbar = new StackPanel
         {
-            Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             Spacing = 8,
         };
         toolbar.Children.Add(open);
@@ -90,10 +87,10 @@ public sealed class HistoryDialog : ContentDialog
         toolbar.Children.Add(clearRange);
 
         var header = new Grid { ColumnSpacing = 8 };
-        header.ColumnDefinitions.Add(new ColumnDefinition { Width = new Microsoft.UI.Xaml.GridLength(1, Microsoft.UI.Xaml.GridUnitType.Star) });
-        header.ColumnDefinitions.Add(new ColumnDefinition { Width = Microsoft.UI.Xaml.GridLength.Auto });
-        Microsoft.UI.Xaml.Controls.Grid.SetColumn(_search, 0);
-        Microsoft.UI.Xaml.Controls.Grid.SetColumn(_range, 1);
+        header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Grid.SetColumn(_search, 0);
+        Grid.SetColumn(_range, 1);
         header.Children.Add(_search);
         header.Children.Add(_range);
 

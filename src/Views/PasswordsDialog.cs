@@ -67,7 +67,7 @@ public sealed class PasswordsDialog : ContentDialog
         // Locking reloads the view, which empties the list and shows the locked notice.
         lockNow.Click += (_, _) => { App.Vault.Lock(); Reload(); };
 
-        var side = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8 };
+        var side = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         foreach (var b in new[] { unlock, reveal, copy, remove, lockNow })
             side.Children.Add(b);
 

@@ -899,8 +899,8 @@ public sealed partial class BrowserTab : UserControl
     private void Find_KeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         // Enter moves to the next match and Escape closes the bar, the same as the buttons.
-        if (e.Key == Windows.System.VirtualKey.Enter) FindNext_Click(sender, e);
-        else if (e.Key == Windows.System.VirtualKey.Escape) FindClose_Click(sender, e);
+        if (e.Key == VirtualKey.Enter) FindNext_Click(sender, e);
+        else if (e.Key == VirtualKey.Escape) FindClose_Click(sender, e);
     }
 
     // ------------------------------------------------------------------- zoom
@@ -1298,7 +1298,7 @@ public sealed partial class BrowserTab : UserControl
     {
         // Only file drops are accepted; other drag content gets no accepted operation.
         if (!e.DataView.Contains(StandardDataFormats.StorageItems)) return;
-        e.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy;
+        e.AcceptedOperation = DataPackageOperation.Copy;
         e.DragUIOverride.Caption = Loc.T("common.open");
         e.DragUIOverride.IsGlyphVisible = true;
     }
